@@ -75,5 +75,46 @@ namespace BrataNor.Tests
             Run(Path.Combine(folder, "nada.pdf"), Path.Combine(folder, "salida"));
             Assert.Equal("0", Read("salida.log").Trim());
         }
+
+        [Fact]
+        public void MergeJoinsThePagesInOrderOverALongerFileAndDeletesTheSecond()
+        {
+            string name = "merge" + Guid.NewGuid().ToString("N") + ".pdf";
+            string output = "/tmp/" + name;
+            File.Copy(WritePdf("viejo.pdf", "V1", "V2", "V3", "V4", "V5"), output);
+            try
+            {
+                string first = WritePdf(name, "Uno");
+                string second = WritePdf("segundo.pdf", "Dos A", "Dos B");
+                Run("merge", first, second);
+                using (UglyToad.PdfPig.PdfDocument merged = UglyToad.PdfPig.PdfDocument.Open(output))
+                {
+                    Assert.Equal(3, merged.NumberOfPages);
+                    Assert.Equal("Uno", merged.GetPage(1).Text);
+                    Assert.Equal("Dos A", merged.GetPage(2).Text);
+                    Assert.Equal("Dos B", merged.GetPage(3).Text);
+                }
+                Assert.False(File.Exists(second));
+                string log = Read("Program.log");
+                Assert.StartsWith("----------------------------------", log);
+                Assert.Contains("RECIBIMOS PARAM 1: " + first, log);
+                Assert.EndsWith("FIN DE DELETE PARAM 2 : " + second, log.Trim());
+            }
+            finally
+            {
+                File.Delete(output);
+            }
+        }
+
+        [Fact]
+        public void MergeOfAFileThatIsNotAPdfLogsError99AndKeepsTheSecond()
+        {
+            string first = Path.Combine(folder, "merge" + Guid.NewGuid().ToString("N") + ".pdf");
+            File.WriteAllText(first, "no es un PDF");
+            string second = WritePdf("segundo.pdf", "Dos");
+            Run("merge", first, second);
+            Assert.Contains("Error en PDF Merge -- ERROR: 99", Read("Program.log"));
+            Assert.True(File.Exists(second));
+        }
     }
 }
