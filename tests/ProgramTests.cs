@@ -55,7 +55,8 @@ namespace BrataNor.Tests
         [Fact]
         public void InvoiceLogListsEachCuitOnceWithoutSeparators()
         {
-            string pdf = WritePdf("factura.pdf", "Emisor CUIT 30712345674\nCliente 20-12345678-9\nOtro 27 23456789 4", "CUIT 30712345674");
+            string pdf = WritePdf("factura.pdf", "Emisor CUIT 30712345674\nCliente 20-12345678-9\nOtro 27 23456789 4", "CUIT 30712345674\nCAE 71234567890123");
+            File.WriteAllText(Path.Combine(folder, "salida.log"), "0,20111111112\n");
             Run(pdf, Path.Combine(folder, "salida"));
             Assert.Equal("0,30712345674,20123456789,27234567894", Read("salida.log").Trim());
         }
@@ -107,14 +108,44 @@ namespace BrataNor.Tests
         }
 
         [Fact]
-        public void MergeOfAFileThatIsNotAPdfLogsError99AndKeepsTheSecond()
+        public void MergeOfAFileAlreadyInDocumentsPathKeepsItsPages()
         {
-            string first = Path.Combine(folder, "merge" + Guid.NewGuid().ToString("N") + ".pdf");
-            File.WriteAllText(first, "no es un PDF");
-            string second = WritePdf("segundo.pdf", "Dos");
-            Run("merge", first, second);
-            Assert.Contains("Error en PDF Merge -- ERROR: 99", Read("Program.log"));
-            Assert.True(File.Exists(second));
+            string output = "/tmp/merge" + Guid.NewGuid().ToString("N") + ".pdf";
+            File.Copy(WritePdf("uno.pdf", "Uno A", "Uno B"), output);
+            try
+            {
+                Run("merge", output, WritePdf("segundo.pdf", "Dos"));
+                using (UglyToad.PdfPig.PdfDocument merged = UglyToad.PdfPig.PdfDocument.Open(output))
+                {
+                    Assert.Equal(3, merged.NumberOfPages);
+                    Assert.Equal("Uno B", merged.GetPage(2).Text);
+                    Assert.Equal("Dos", merged.GetPage(3).Text);
+                }
+            }
+            finally
+            {
+                File.Delete(output);
+            }
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void MergeWithAFileThatIsNotAPdfLogsError99AndKeepsTheSecond(bool firstBroken)
+        {
+            string name = "merge" + Guid.NewGuid().ToString("N") + ".pdf";
+            File.WriteAllText(Path.Combine(folder, firstBroken ? name : "segundo.pdf"), "no es un PDF");
+            WritePdf(firstBroken ? "segundo.pdf" : name, "Uno");
+            try
+            {
+                Run("merge", Path.Combine(folder, name), Path.Combine(folder, "segundo.pdf"));
+                Assert.Contains("Error en PDF Merge -- ERROR: 99", Read("Program.log"));
+                Assert.True(File.Exists(Path.Combine(folder, "segundo.pdf")));
+            }
+            finally
+            {
+                File.Delete("/tmp/" + name);
+            }
         }
     }
 }
